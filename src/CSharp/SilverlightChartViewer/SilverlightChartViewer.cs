@@ -177,13 +177,13 @@ namespace ChartDirector
         {
             private string[] lines;
             private SilverlightChartViewer.Hashtable[] avlists;
-            private int[][] coors;
+            private int[][] coords;
             private int lastHit;
             public ChartClickHandler(string areaMap)
             {
                 lastHit = -1;
                 lines = areaMap.Split('>');
-                coors = new int[lines.Length][];
+                coords = new int[lines.Length][];
                 avlists = new SilverlightChartViewer.Hashtable[lines.Length];
                 char[] delim = { ',' };
                 for (int i = 0; i < lines.Length; i++)
@@ -194,25 +194,25 @@ namespace ChartDirector
                         int[] c = new int[cds.Length];
                         for (int j = 0; j < cds.Length; j++)
                             c[j] = Convert.ToInt32(cds[j]);
-                        coors[i] = c;
+                        coords[i] = c;
                     }
                     else
-                        coors[i] = null;
+                        coords[i] = null;
                 }
             }
 
             public SilverlightChartViewer.Hashtable getHotSpot(int x, int y)
             {
-                if (coors == null)
+                if (coords == null)
                     return null;
 
                 //check the last hit area first for efficiency
                 if (lastHit >= 0)
-                    if (coors.Length > 200 && inShape(coors[lastHit], x, y))
+                    if (coords.Length > 200 && inShape(coords[lastHit], x, y))
                         return avlists[lastHit];
 
-                for (int i = 0; i < coors.Length; i++)
-                    if (coors[i] != null && inShape(coors[i], x, y))
+                for (int i = 0; i < coords.Length; i++)
+                    if (coords[i] != null && inShape(coords[i], x, y))
                     {
                         if (avlists[i] == null)
                             avlists[i] = toCollection(lines[i]);
