@@ -37,22 +37,21 @@ namespace ChartDirector
         {
             while (listener.IsListening)
             {
-                HttpListenerContext context;
                 try
                 {
-                    context = listener.GetContext();
+                    HttpListenerContext context = listener.GetContext();
+                    string path = Path.Combine(folder, context.Request.Url.AbsolutePath.Substring(1));
+                    if (File.Exists(path))
+                        context.Response.Close(File.ReadAllBytes(path), false);
+                    else
+                    {
+                        context.Response.StatusCode = 404;
+                        context.Response.Close();
+                    }
                 }
                 catch (Exception)
                 {
-                    return; // closed
-                }
-                string path = Path.Combine(folder, context.Request.Url.AbsolutePath.Substring(1));
-                if (File.Exists(path))
-                    context.Response.Close(File.ReadAllBytes(path), false);
-                else
-                {
-                    context.Response.StatusCode = 404;
-                    context.Response.Close();
+                    // closed while answering, or the client went away
                 }
             }
         }
