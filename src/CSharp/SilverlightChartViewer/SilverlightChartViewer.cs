@@ -127,13 +127,13 @@ namespace ChartDirector
             }
 
             string s = e.Result;
-            string src = s.ToLower();
+            string lowerCase = s.ToLower();
 
             int startPos = 0;
-            int pos = src.IndexOf("<img ", startPos);
+            int pos = lowerCase.IndexOf("<img ", startPos);
             if (pos >= startPos)
             {
-                startPos = src.IndexOf(">", pos);
+                startPos = lowerCase.IndexOf(">", pos);
                 if (startPos >= 0)
                 {
                     string imgElement = s.Substring(pos, startPos - pos + 1);
@@ -142,11 +142,11 @@ namespace ChartDirector
             }
 
             startPos = 0;
-            int mapStartPos = src.IndexOf("<map ", startPos);
+            int mapStartPos = lowerCase.IndexOf("<map ", startPos);
             if (mapStartPos < startPos)
                 return; //no image map
 
-            startPos = src.IndexOf("/map>", mapStartPos);
+            startPos = lowerCase.IndexOf("/map>", mapStartPos);
             if (startPos < 0)
                 return; //no < /map >
 
