@@ -42,7 +42,7 @@ namespace ChartDirector
                     HttpListenerContext context = listener.GetContext();
                     string path = Path.Combine(folder, context.Request.Url.AbsolutePath.Substring(1));
                     if (File.Exists(path))
-                        context.Response.Close(File.ReadAllBytes(path), false);
+                        context.Response.Close(File.ReadAllBytes(path), true);
                     else
                     {
                         context.Response.StatusCode = 404;
